@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace RenegadeConfigManager.Models;
 
-public enum IniLineKind { Blank, Comment, Section, Entry }
+public enum IniLineKind { Blank, Comment, Section, Entry, UnparsableEntry }
 
 /// <summary>
 /// One physical line of an INI file. Every piece of the original line

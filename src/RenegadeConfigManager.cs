@@ -386,6 +386,13 @@ public partial class MainWindow : Window
 
         // The new entry goes at the end of the current section, clamped to the line count.
         int insert = Math.Min(currentSection.EndIndex, currentFile.Document.Lines.Count);
+        // As in AddSection_Click: a last line without a line ending would run onto the new one.
+        if (insert == currentFile.Document.Lines.Count && insert > 0
+            && currentFile.Document.Lines[^1].LineEnding.Length == 0)
+        {
+            currentFile.Document.Lines[^1].LineEnding = currentFile.Document.NewLine;
+        }
+
         var line = IniLine.NewEntry(dialog.Value, string.Empty);
         line.LineEnding = currentFile.Document.NewLine;
         currentFile.Document.Lines.Insert(insert, line);

@@ -11,16 +11,16 @@ public sealed class ProfileStore(string? filePath = null)
 {
     private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
 
-    public string FilePath { get; } = filePath ?? Path.Combine(
+    private readonly string path = filePath ?? Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RenegadeConfigManager", "profiles.json");
 
-    public List<ServerProfile> Load() => File.Exists(FilePath)
-        ? JsonSerializer.Deserialize<List<ServerProfile>>(File.ReadAllText(FilePath)) ?? new()
+    public List<ServerProfile> Load() => File.Exists(path)
+        ? JsonSerializer.Deserialize<List<ServerProfile>>(File.ReadAllText(path)) ?? new()
         : new();
 
     public void Save(IEnumerable<ServerProfile> profiles)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(profiles, Options));
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, JsonSerializer.Serialize(profiles, Options));
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -89,7 +90,7 @@ public sealed class ServiceTests : TempFolder
         Assert.False(Directory.Exists(Path.Combine(Root, IniFileService.BackupFolderName)));
         Assert.True(file.IsDirty);
 
-        var changed = new System.Collections.Generic.List<string?>();
+        var changed = new List<string?>();
         file.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
         file.Reload();
         Assert.False(file.IsDirty);

@@ -174,6 +174,9 @@ public partial class MainWindow : Window
         }
 
         int index = ProfileBox.SelectedIndex;
+        // The discard was confirmed above. Dropping the files now keeps the selection change
+        // that the removal raises from asking again.
+        Files.Clear();
         Profiles.Remove(profile);
         profileStore.Save(Profiles);
         if (Profiles.Count > 0)
@@ -471,6 +474,8 @@ public partial class MainWindow : Window
 
         currentFile.ReplaceRawText(RawEditor.Text);
         rawPending = false;
+        // The lists are rebuilt from the new lines so the grid's rows edit the document again.
+        RebuildCurrentFile();
         UpdateDirtyStatus();
     }
 

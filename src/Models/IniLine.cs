@@ -14,11 +14,11 @@ public enum IniLineKind { Blank, Comment, Section, Entry, UnparsableEntry }
 public sealed class IniLine
 {
     private static readonly Regex SectionPattern =
-        new(@"^(?<indent>\s*)\[(?<name>[^\]]+)\](?<tail>\s*)$",
+        new(@"^(?<indent>\s*)\[(?<name>[^\]]+)\](?<tail>\s*(?:[;#].*)?)$",
             RegexOptions.Compiled);
 
     private static readonly Regex DisabledSectionPattern =
-        new(@"^(?<indent>\s*)(?<marker>[;#])(?<gap>\s*)\[(?<name>[^\]]+)\](?<tail>\s*)$",
+        new(@"^(?<indent>\s*)(?<marker>[;#])(?<gap>\s*)\[(?<name>[^\]]+)\](?<tail>\s*(?:[;#].*)?)$",
             RegexOptions.Compiled);
 
     private static readonly Regex EntryPattern =

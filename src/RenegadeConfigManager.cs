@@ -439,7 +439,6 @@ public partial class MainWindow : Window
         else if (rawPending)
         {
             CommitRawEditor();
-            RebuildCurrentFile();
         }
     }
 

@@ -342,9 +342,9 @@ public partial class MainWindow : Window
         }
 
         // A blank separator line goes before the new header.
-        var first = IniLine.Parse(string.Empty);
-        first.LineEnding = currentFile.Document.NewLine;
-        currentFile.Document.Lines.Add(first);
+        var separator = IniLine.Parse(string.Empty);
+        separator.LineEnding = currentFile.Document.NewLine;
+        currentFile.Document.Lines.Add(separator);
         var header = IniLine.NewSection(dialog.Value);
         header.LineEnding = currentFile.Document.NewLine;
         currentFile.Document.Lines.Add(header);

@@ -592,7 +592,7 @@ public partial class MainWindow : Window
             MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
     }
 
-    private void MainWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
+    private void MainWindow_Closing(object? sender, CancelEventArgs e)
     {
         if (!CanAbandonChanges())
         {
@@ -600,7 +600,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void File_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void File_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Unsaved count is refreshed on dirty and display-name changes.
         if (e.PropertyName is nameof(ConfigFileViewModel.IsDirty) or nameof(ConfigFileViewModel.DisplayName))
